@@ -1,0 +1,6 @@
+namespace EvmeTor.SwitchXSK
+{
+    class SIInstHelper
+    {
+    }
+}
