@@ -2141,25 +2141,7 @@ namespace EvmeTor.SwitchXSK
                 bgwInstall.ReportProgress(28, $"进度: 正在装入数据库...");
                 ReportLogger("正在装入数据库", true);
 
-                //关闭进程
-                sql = $"select spid  from master.sys.sysprocesses where dbid = db_id('{QuoteSql(HSKInstallModel.DBName)}')";
-                table = SIDBHelper.GetData(sql);
-                if (table != null && table.Rows.Count > 0)
-                {
-                    foreach (DataRow dr in table.Rows)
-                    {
-                        try
-                        {
-                            sql = $"USE MASTER kill {dr[0].ToString()} ";
-                            SIDBHelper.ExecuteSql(sql);
-                        }
-                        catch (Exception)
-                        {
-                        }
-                    }
-                }
-
-                SIDBHelper.ExecuteSql("USE MASTER IF EXISTS (SELECT NAME FROM SYSDATABASES WHERE NAME='" + QuoteSql(HSKInstallModel.DBName) + "') DROP DATABASE " + QuoteName(HSKInstallModel.DBName));
+                DropHSKDatabase();
 
                 SIDBHelper.DataBaseName = "Master";
                 SIDBHelper.ExecuteSql(restoreSql);
@@ -2176,6 +2158,34 @@ namespace EvmeTor.SwitchXSK
                 SILogger.WriteLog("数据库转换出错2:" + ex.ToString());
                 return false;
             }
+        }
+
+        /// <summary>
+        /// 关闭汇食客数据库的连接进程并删除汇食客数据库
+        /// </summary>
+        private void DropHSKDatabase()
+        {
+            string sql;
+            DataTable table;
+            //关闭进程
+            sql = $"select spid  from master.sys.sysprocesses where dbid = db_id('{QuoteSql(HSKInstallModel.DBName)}')";
+            table = SIDBHelper.GetData(sql);
+            if (table != null && table.Rows.Count > 0)
+            {
+                foreach (DataRow dr in table.Rows)
+                {
+                    try
+                    {
+                        sql = $"USE MASTER kill {dr[0].ToString()} ";
+                        SIDBHelper.ExecuteSql(sql);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+
+            SIDBHelper.ExecuteSql("USE MASTER IF EXISTS (SELECT NAME FROM SYSDATABASES WHERE NAME='" + QuoteSql(HSKInstallModel.DBName) + "') DROP DATABASE " + QuoteName(HSKInstallModel.DBName));
         }
 
         /// <summary>
@@ -2379,6 +2389,56 @@ namespace EvmeTor.SwitchXSK
 
         public void RestoreDataByCopy()
         {
+            try
+            {
+                //获取新旧数据库物理文件地址
+                string sql = "select type,physical_name from sys.database_files order by type";
+                string xskDBName = new SqlConnectionStringBuilder(XSKInstallModel.ConnectionStrKey).InitialCatalog;
+                DataTable oldTable = new DataTable();
+                using (SqlDataAdapter adapter = new SqlDataAdapter(sql, XSKInstallModel.ConnectionStrKey))
+                {
+                    adapter.Fill(oldTable);
+                }
+                DataTable newTable = SIDBHelper.GetData(sql);
+                if (oldTable.Rows.Count < 2 || newTable == null || newTable.Rows.Count < 2)
+                {
+                    throw new Exception("未查询到数据库物理文件地址");
+                }
+
+                ReportLogger("开始删除原汇食客数据库...", true);
+                bgwInstall.ReportProgress(48, $"进度: 正在删除原汇食客数据库...");
+                DropHSKDatabase();
+
+                ReportLogger("开始脱机星食客数据库...", true);
+                bgwInstall.ReportProgress(50, $"进度: 正在脱机星食客数据库...");
+                SIDBHelper.DataBaseName = "Master";
+                SIDBHelper.ExecuteSql($"ALTER DATABASE {QuoteName(xskDBName)} SET OFFLINE WITH ROLLBACK IMMEDIATE");
+                try
+                {
+                    ReportLogger("开始复制星食客数据库文件...", true);
+                    bgwInstall.ReportProgress(55, $"进度: 正在复制星食客数据库文件...");
+                    for (int i = 0; i < 2; i++)
+                    {
+                        File.Copy(oldTable.Rows[i][1].ToString(), newTable.Rows[i][1].ToString(), true);
+                    }
+
+                    ReportLogger("开始附加数据库...", true);
+                    bgwInstall.ReportProgress(60, $"进度: 正在附加数据库...");
+                    SIDBHelper.ExecuteSql($"CREATE DATABASE {QuoteName(HSKInstallModel.DBName)} ON (FILENAME = '{QuoteSql(newTable.Rows[0][1])}'), (FILENAME = '{QuoteSql(newTable.Rows[1][1])}') FOR ATTACH");
+                    ReportLogger("数据库附加成功", true);
+                }
+                finally
+                {
+                    SIDBHelper.ExecuteSql($"ALTER DATABASE {QuoteName(xskDBName)} SET ONLINE");
+                    SIDBHelper.DataBaseName = HSKInstallModel.DBName;
+                }
+            }
+            catch (Exception ex)
+            {
+                ReportLogger($"复制数据库文件出错:{ex.Message}...", true);
+                SILogger.WriteLog("复制数据库文件出错:" + ex.ToString());
+                throw;
+            }
         }
 
         public  void UpdateBranchUpdate()
