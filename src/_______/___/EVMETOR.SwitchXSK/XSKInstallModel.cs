@@ -37,14 +37,7 @@ namespace EVMETOR.SwitchXSK
         /// </summary>
         public static IISSiteInfo IISSite
         {
-            get
-            {
-                if (iisSite == null)
-                {
-                    iisSite = IISSiteInfo.Find(SiteName);
-                }
-                return iisSite;
-            }
+            get { return iisSite ?? (iisSite = IISSiteInfo.Find(SiteName)); }
         }
 
         /// <summary>
