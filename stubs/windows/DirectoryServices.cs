@@ -49,7 +49,13 @@ namespace System.DirectoryServices
             {
                 return value;
             }
-            return Exists ? Store.Get(Element(Store.Load()), name) : null;
+            if (!Exists)
+            {
+                return null;
+            }
+            // As in the metabase, a property the node does not set is handed down from its nearest ancestor; Name is not.
+            XElement e = Element(Store.Load());
+            return (Store.Eq(name, "Name") ? new[] { e } : e.AncestorsAndSelf()).Select(a => Store.Get(a, name)).FirstOrDefault(v => v != null);
         }
 
         public object Invoke(string methodName, params object[] args)

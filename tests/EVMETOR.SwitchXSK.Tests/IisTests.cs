@@ -98,6 +98,7 @@ namespace EVMETOR.SwitchXSK.Tests
             {
                 TextWriter console = Console.Out;
                 StringWriter output = new StringWriter();
+                SIIisHelper.CreateNewIISWebServer("Shop", "/srv/shop", 9100);
                 using (FrmInstall form = new FrmInstall())
                 {
                     Console.SetOut(output);
@@ -110,6 +111,7 @@ namespace EVMETOR.SwitchXSK.Tests
                         Console.SetOut(console);
                     }
                     Assert.Contains("Name: 2" + Environment.NewLine + "Path: /srv/hsk/web" + Environment.NewLine + "ServerBindings: :8090:", output.ToString());
+                    Assert.Contains("Name: 3" + Environment.NewLine + "Path: /srv/shop" + Environment.NewLine + "ServerBindings: :9100:", output.ToString());
 
                     Assert.True(form.ServiceIsExisted("xskbranchservice"));
                     Assert.False(form.ServiceIsExisted("NoSuchService"));

@@ -136,7 +136,9 @@ namespace EVMETOR.SwitchXSK.Tests
         /// <summary>IIS with the sites XSK (port 8088) and HSK (port 8090), the services, IIS 7 in the registry.</summary>
         public void ResetHost()
         {
-            new XElement("IIsWebService", new XAttribute("Name", "W3SVC"),
+            new XElement("IIsWebService", new XAttribute("Name", "W3SVC"), new XAttribute("EnableDefaultDoc", "True"),
+                new XAttribute("DefaultDoc", "Default.aspx"), new XAttribute("MaxConnections", "4294967295"),
+                new XAttribute("ConnectionTimeout", "120"), new XAttribute("MaxBandwidth", "4294967295"),
                 new XElement("IIsApplicationPools", new XAttribute("Name", "AppPools"),
                     new XElement("IIsApplicationPool", new XAttribute("Name", "HSKPool"), new XAttribute("ManagedRuntimeVersion", "v4.0"))),
                 Site("1", "XSK", ":8088:", "/srv/xsk/web", "XSKPool"),
@@ -154,9 +156,7 @@ namespace EVMETOR.SwitchXSK.Tests
         private static XElement Site(string id, string name, string bindings, string path, string pool)
         {
             return new XElement("IIsWebServer", new XAttribute("Name", id), new XAttribute("ServerComment", name),
-                new XAttribute("ServerBindings", bindings), new XAttribute("ServerState", "2"), new XAttribute("EnableDefaultDoc", "True"),
-                new XAttribute("DefaultDoc", "Default.aspx"), new XAttribute("MaxConnections", "4294967295"),
-                new XAttribute("ConnectionTimeout", "120"), new XAttribute("MaxBandwidth", "4294967295"),
+                new XAttribute("ServerBindings", bindings), new XAttribute("ServerState", "2"),
                 new XElement("IIsWebVirtualDir", new XAttribute("Name", "Root"), new XAttribute("Path", path), new XAttribute("AppPoolId", pool)));
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
@@ -35,6 +36,15 @@ namespace EvmeTor.SwitchXSK
             picCloser.Click += (sender, e) => Close();
             Controls.Add(picCloser);
             ((ISupportInitialize)(picCloser)).EndInit();
+        }
+
+        /// <summary>
+        /// 加载时把关闭按钮移到右上角(Mono 下派生窗体改了 ClientSize 后 Anchor 不会移动它)
+        /// </summary>
+        protected override void OnLoad(EventArgs e)
+        {
+            picCloser.Left = ClientSize.Width - 30;
+            base.OnLoad(e);
         }
     }
 }
