@@ -1,6 +1,7 @@
 using EvmeTor.SwitchXSK;
 using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.DirectoryServices;
 using System.IO;
 using System.Linq;
@@ -33,17 +34,27 @@ namespace EVMETOR.SwitchXSK.Tests
             Assert.True(SIIisHelper.IsIISSetup);
             Assert.Equal(7, SIIisHelper.GetIISVersion());
 
-            SIIisHelper.CreateNewIISWebServer("Demo", "/srv/demo", 8095);
+            SIIisHelper.CreateNewIISWebServer("SK", "/srv/sk", 8095);
 
-            Assert.Equal("3", SIIisHelper.GetLocationIIsWebServers()["Demo"]);
-            Assert.Equal("/srv/demo", (string)Node("IIsWebServer", "ServerComment", "Demo").Element("IIsWebVirtualDir").Attribute("Path"));
-            Assert.True(SIIisHelper.IsWebsiteExist("Demo", out int port));
+            Assert.Equal("3", SIIisHelper.GetLocationIIsWebServers()["SK"]);
+            Assert.Equal("/srv/sk", (string)Node("IIsWebServer", "ServerComment", "SK").Element("IIsWebVirtualDir").Attribute("Path"));
+            Assert.Equal("已经存在端口号为8095的站点。", Assert.Throws<Exception>(() => SIIisHelper.CreateNewIISWebServer("Other", "/srv/other", 8095)).Message);
+            Assert.Null(Node("IIsWebServer", "ServerComment", "Other"));
+            Assert.True(SIIisHelper.IsWebsiteExist("SK", out int port));
             Assert.Equal(8095, port);
-            Assert.StartsWith("successful:", SIIisHelper.DelWebSite("Demo"));
-            Assert.Null(Node("IIsWebServer", "ServerComment", "Demo"));
+            Assert.StartsWith("successful:", SIIisHelper.DelWebSite("SK"));
+            Assert.Null(Node("IIsWebServer", "ServerComment", "SK"));
+            Assert.NotNull(Node("IIsWebServer", "ServerComment", "XSK"));
             Assert.Equal("Running", host.ServiceStatus("w3svc"));
-            Assert.False(SIIisHelper.IsWebsiteExist("Demo"));
-            Assert.Equal("error:该站点不存在.", SIIisHelper.DelWebSite("Demo"));
+            Assert.False(SIIisHelper.IsWebsiteExist("SK"));
+            Assert.Equal("error:该站点不存在.", SIIisHelper.DelWebSite("SK"));
+            Assert.Equal("Running", host.ServiceStatus("w3svc"));
+
+            DirectoryEntry xsk = new DirectoryEntry("IIS://localhost/W3SVC/1");
+            xsk.Properties["ServerBindings"].Value = "127.0.0.1:8088:xsk.local";
+            xsk.CommitChanges();
+            Assert.True(SIIisHelper.IsWebsiteExist("XSK", out port));
+            Assert.Equal(8088, port);
         }
 
         [Fact]
@@ -66,20 +77,33 @@ namespace EVMETOR.SwitchXSK.Tests
 
             Assert.Null(Node("IIsWebVirtualDir", "Name", "api"));
             Assert.False(SIIisHelper.GetVirtualDir("XSK", "api"));
+
+            // IIS 6 sets the new directory's ASP.NET version with aspnet_regiis; this one writes down its arguments.
+            Registry.SetValue(MajorVersionKey, "MajorVersion", 6);
+            Environment.SetEnvironmentVariable("windir", Path.Combine(host.Root, "win"));
+            string regiis = Path.Combine(host.Root, "win", "Microsoft.NET", "Framework", "v2.0.50727", "aspnet_regiis.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(regiis));
+            File.WriteAllText(regiis, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+            Process.Start("chmod", "+x \"" + regiis + "\"").WaitForExit();
+            SIIisHelper.CreateNewVirtualDir("HSK", "api", path, "v4.0", SIIisHelper.GetDefaultVirtualDirSetting(path, "api"));
+
+            Assert.Equal("api", (string)Node("IIsWebServer", "ServerComment", "HSK").Descendants("IIsWebVirtualDir").Single(e => (string)e.Attribute("Name") == "api").Attribute("AppPoolId"));
+            Assert.Equal("-s W3SVC/2/Root/api", File.ReadAllText(regiis + ".args").Trim());
         }
 
         [Fact]
         public void AppPoolIsCreatedAssignedAndDeleted()
         {
-            SIIisHelper.CreateAppPool("PoolA");
-            Assert.Equal("Integrated", (string)Node("IIsApplicationPool", "Name", "PoolA").Attribute("ManagedPipelineMode"));
+            SIIisHelper.CreateAppPool("Pool");
+            Assert.Equal("Integrated", (string)Node("IIsApplicationPool", "Name", "Pool").Attribute("ManagedPipelineMode"));
 
-            SIIisHelper.AssignAppPool(new DirectoryEntry("IIS://localhost/W3SVC/2/Root"), "PoolA");
-            Assert.Equal("PoolA", (string)Node("IIsWebServer", "ServerComment", "HSK").Element("IIsWebVirtualDir").Attribute("AppPoolId"));
+            SIIisHelper.AssignAppPool(new DirectoryEntry("IIS://localhost/W3SVC/2/Root"), "Pool");
+            Assert.Equal("Pool", (string)Node("IIsWebServer", "ServerComment", "HSK").Element("IIsWebVirtualDir").Attribute("AppPoolId"));
 
-            Assert.Equal("error:删除应用程序池成功", SIIisHelper.DelAppPool("PoolA"));
-            Assert.Null(Node("IIsApplicationPool", "Name", "PoolA"));
-            Assert.Equal("error:应用程序池未找到,删除失败.", SIIisHelper.DelAppPool("PoolA"));
+            Assert.Equal("error:删除应用程序池成功", SIIisHelper.DelAppPool("Pool"));
+            Assert.Null(Node("IIsApplicationPool", "Name", "Pool"));
+            Assert.NotNull(Node("IIsApplicationPool", "Name", "HSKPool"));
+            Assert.Equal("error:应用程序池未找到,删除失败.", SIIisHelper.DelAppPool("Pool"));
         }
 
         [Fact]

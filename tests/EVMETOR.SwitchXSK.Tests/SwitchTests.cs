@@ -2,6 +2,8 @@ using EvmeTor.SwitchXSK;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
 using System;
+using System.Data.SqlClient;
+using System.DirectoryServices;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -69,7 +71,10 @@ namespace EVMETOR.SwitchXSK.Tests
             File.Delete(Path.Combine(SILogger.LogPath, "LogFile.txt"));
         }
 
-        /// <summary>Shows FrmInstall, lets its worker run, closes its message boxes; returns the finish button.</summary>
+        /// <summary>
+        /// Shows FrmInstall, lets its worker run, closes its message boxes; returns the finish button
+        /// (enabled only if it was not enabled before the progress reached 100).
+        /// </summary>
         private (string Text, bool Enabled, int MessageBoxes) RunSwitch()
         {
             (string, bool, int) result = (null, false, 0);
@@ -77,8 +82,10 @@ namespace EVMETOR.SwitchXSK.Tests
             host.OnUi(() =>
             {
                 int boxes = 0;
+                bool enabledEarly = false;
                 FrmInstall form = new FrmInstall();
                 Button finish = (Button)form.Controls.Find("btnFinish", true)[0];
+                ProgressBar progress = (ProgressBar)form.Controls.Find("progressBar1", true)[0];
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += (sender, e) =>
                 {
@@ -91,9 +98,13 @@ namespace EVMETOR.SwitchXSK.Tests
                     else if (finish.Text == "切换完成" || finish.Text == "切换出错")
                     {
                         timer.Dispose();
-                        result = (finish.Text, finish.Enabled, boxes);
+                        result = (finish.Text, finish.Enabled && !enabledEarly, boxes);
                         form.Close();
                         done.Set();
+                    }
+                    else
+                    {
+                        enabledEarly |= finish.Enabled && progress.Value < 100;
                     }
                 };
                 form.Show();
@@ -139,14 +150,35 @@ namespace EVMETOR.SwitchXSK.Tests
         }
 
         [Fact]
-        public void RefusedLoginEndsInError()
+        public void WrongInputEndsInErrorWithXskRunning()
         {
             Prepare("wrong");
 
-            var finish = RunSwitch();
-
-            Assert.Equal(("切换出错", true, 0), finish);
+            Assert.Equal(("切换出错", true, 0), RunSwitch());
             Assert.Equal("2", (string)host.MetaBase.Elements("IIsWebServer").Single(e => (string)e.Attribute("ServerComment") == "XSK").Attribute("ServerState"));
+
+            Prepare();
+            new DirectoryEntry("IIS://localhost/W3SVC/2").DeleteTree();
+
+            Assert.Equal(("切换出错", true, 0), RunSwitch());
+            Assert.Contains("未找到汇食客IIS站点:HSK", SILogger.ReadLog());
+            Assert.Equal("2", (string)host.MetaBase.Elements("IIsWebServer").Single(e => (string)e.Attribute("ServerComment") == "XSK").Attribute("ServerState"));
+            Assert.Equal("Running", host.ServiceStatus("XSKBranchService"));
+        }
+
+        [Fact]
+        public void FailingUpgradeRollsBackAndEndsInError()
+        {
+            Prepare();
+            File.WriteAllText(Path.Combine(hskFolder, "UPGRADE_DB", "02", "b.sql"), "INSERT INTO no_such_table VALUES (1)");
+
+            Assert.Equal(("切换出错", true, 1), RunSwitch());
+            Assert.Throws<SqlException>(() => host.Sql(hsk, "SELECT step FROM upgrade_log"));
+
+            Prepare();
+            Directory.Delete(Path.Combine(hskFolder, "UPGRADE_DB"), true);
+
+            Assert.Equal(("切换出错", true, 1), RunSwitch());
         }
 
         [Fact]

@@ -99,18 +99,21 @@ namespace EvmeTor.SwitchXSK
                     DEntry.Children.Remove(Entry);
                     DEntry.CommitChanges();
                     DEntry.Close();
-                    SIIisHelper.StartIIS();
                     return "successful:删除站点" + WebSiteName + "成功!";
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    return "error:该站点不存在.";
+                    return "error:删除站点失败." + e.Message;
                 }
 
             }
             catch (Exception e)
             {
                 return "error:删除站点失败." + e.Message;
+            }
+            finally
+            {
+                SIIisHelper.StartIIS();
             }
         }
         /// <summary>
@@ -198,6 +201,7 @@ namespace EvmeTor.SwitchXSK
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -233,7 +237,7 @@ namespace EvmeTor.SwitchXSK
                 string windowsDriveStr = System.Environment.GetEnvironmentVariable("windir");
                 string aspnetExe = windowsDriveStr + @"\Microsoft.NET\Framework\v2.0.50727\aspnet_regiis.exe";
                 ProcessStartInfo processInfo = new ProcessStartInfo(aspnetExe);
-                string VDirStr = "W3SVC/1/ROOT";
+                string VDirStr = VDir.Path.Substring(VDir.Path.IndexOf("W3SVC", StringComparison.OrdinalIgnoreCase));
                 processInfo.Arguments = " -s " + VDirStr;
                 processInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 processInfo.UseShellExecute = false;
@@ -428,16 +432,18 @@ namespace EvmeTor.SwitchXSK
                     {
                         ID = currSiteID + 1;
                     }
+                    bool portExists = false;
                     try
                     {
-                        if (subDE.Properties["ServerBindings"][0].ToString() == ":" + port.ToString() + ":")
-                        {
-                            throw new Exception("已经存在端口号为"  + port.ToString() + "的站点。");
-                        }
+                        portExists = subDE.Properties["ServerBindings"][0].ToString() == ":" + port.ToString() + ":";
                     }
                     catch (Exception ex)
                     {
                         SILogger.WriteLog("查看网站信息ServerComment:" + subDE.Properties["ServerComment"].Value.ToString() + ex.Message);
+                    }
+                    if (portExists)
+                    {
+                        throw new Exception("已经存在端口号为"  + port.ToString() + "的站点。");
                     }
                 }
             }
@@ -448,7 +454,7 @@ namespace EvmeTor.SwitchXSK
         private static int GetWebSiteID(string serverName, string siteName)
         {
             int id = -1;
-            Regex regex = new Regex(siteName, RegexOptions.IgnoreCase);
+            Regex regex = new Regex("^" + Regex.Escape(siteName) + "$", RegexOptions.IgnoreCase);
             if (serverName.Length < 1) serverName = "localhost";
             string ADsPath = string.Format("IIS://{0}/w3svc", serverName);
             DirectoryEntry entry = new DirectoryEntry(ADsPath);
@@ -551,7 +557,7 @@ namespace EvmeTor.SwitchXSK
                             if (entry.Properties["ServerComment"][0].ToString() == sizeName)
                             {
                                 websiteExist = true;
-                                port = Convert.ToInt32(entry.Properties["ServerBindings"][0].ToString().Replace(":", ""));
+                                port = Convert.ToInt32(entry.Properties["ServerBindings"][0].ToString().Split(':')[1]);
                             }
                         }
                     }
@@ -590,7 +596,7 @@ namespace EvmeTor.SwitchXSK
                 DirectoryEntry DEntry = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
                 foreach (DirectoryEntry Child in DEntry.Children)
                 {
-                    Regex regex = new Regex(AppPoolName, RegexOptions.IgnoreCase);
+                    Regex regex = new Regex("^" + Regex.Escape(AppPoolName) + "$", RegexOptions.IgnoreCase);
                     if (regex.Match(Child.Name).Success)
                     {
                         flag = true;

@@ -52,7 +52,7 @@ namespace EvmeTor.SwitchXSK
                 try
                 {
                     sw = new StreamWriter(strLogInfoFile, true, Encoding.Default);
-                    sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + ":" + strinput);
+                    sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ":" + strinput);
                 }
                 finally
                 {

@@ -80,7 +80,11 @@ namespace EvmeTor.SwitchXSK
                             {
                                 break;
                             }
-                            ReportLogger("正在检索星食客IIS站点..." + i, true);
+                            ReportLogger("正在检索汇食客IIS站点..." + i, true);
+                        }
+                        if (HSKInstallModel.IISSite == null)
+                        {
+                            throw new Exception($"未找到汇食客IIS站点:{HSKInstallModel.SiteName}");
                         }
                     }
                 XSKInstallModel.KillService();
@@ -1800,7 +1804,7 @@ namespace EvmeTor.SwitchXSK
 
             this.progressBar1.Maximum = 100;
             this.progressBar1.Value = e.ProgressPercentage;
-            this.btnFinish.Enabled = true;
+            this.btnFinish.Enabled = e.ProgressPercentage >= 100;
         }
 
         private void bgwInstall_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -1824,7 +1828,8 @@ namespace EvmeTor.SwitchXSK
             if (this.txtContent.InvokeRequired)
             {
                 SetLoggerValueCallback logger = new SetLoggerValueCallback(ReportLogger);
-                this.txtContent.BeginInvoke(logger, new object[] { text, isAppend });
+                this.txtContent.Invoke(logger, new object[] { text, isAppend });
+                return;
             }
             else
             {
@@ -2153,6 +2158,7 @@ namespace EvmeTor.SwitchXSK
             }
             catch (Exception ex)
             {
+                SIDBHelper.DataBaseName = HSKInstallModel.DBName;
                 ReportLogger($"数据库转换出错:{ex.Message}...", true);
                 bgwInstall.ReportProgress(30, $"数据库转换出错:" + ex.Message);
                 SILogger.WriteLog("数据库转换出错2:" + ex.ToString());
@@ -2234,7 +2240,7 @@ namespace EvmeTor.SwitchXSK
             {
                 ReportLogger($"目录不存在：{upgradeDir.FullName}", true);
                 MessageBox.Show($"目录不存在：{upgradeDir.FullName}", "提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
-                return;
+                throw new Exception($"目录不存在：{upgradeDir.FullName}");
             }
 
             var allFolders = GetAllUpgradeSQL(sqlFolders, upgradeDir, 0);
@@ -2285,6 +2291,7 @@ namespace EvmeTor.SwitchXSK
                 ReportLogger("处理状态: 处理数据库兼容级别...完成", true);
 
                 SqlTransaction tran = DbHelper.BeginTransaction(connectionString);
+                SqlConnection tranConn = tran.Connection;
                 try
                 {
                     int count = 0;
@@ -2322,9 +2329,9 @@ namespace EvmeTor.SwitchXSK
                                     sb.Clear();
                                 }
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                MessageBox.Show(ex.Message);
+                                throw;
                             }
                         }
                     }
@@ -2334,7 +2341,12 @@ namespace EvmeTor.SwitchXSK
                 {
                     tran.Rollback();
                     MessageBox.Show(ex.Message);
-                    return;
+                    throw;
+                }
+                finally
+                {
+                    tran.Dispose();
+                    tranConn.Dispose();
                 }
             }
             SILogger.WriteLog($"数据库[{HSKInstallModel.DBName}]升级完成");

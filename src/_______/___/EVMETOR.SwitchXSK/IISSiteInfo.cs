@@ -14,11 +14,11 @@ namespace EVMETOR.SwitchXSK
         public DirectoryEntry DirectoryEntry { get; private set; }
 
         /// <summary>
-        /// 站点绑定 "IP:端口:主机头"
+        /// 站点的(第一个)绑定 "IP:端口:主机头"
         /// </summary>
         public string ServerBindings
         {
-            get { return Convert.ToString(DirectoryEntry.Properties["ServerBindings"].Value); }
+            get { return Convert.ToString(DirectoryEntry.Properties["ServerBindings"][0]); }
         }
 
         /// <summary>
@@ -35,12 +35,15 @@ namespace EVMETOR.SwitchXSK
         /// <param name="siteName">站点名称</param>
         public static IISSiteInfo Find(string siteName)
         {
-            DirectoryEntry root = new DirectoryEntry("IIS://localhost/W3SVC");
-            foreach (DirectoryEntry entry in root.Children)
+            using (DirectoryEntry root = new DirectoryEntry("IIS://localhost/W3SVC"))
             {
-                if (entry.SchemaClassName == "IIsWebServer" && Convert.ToString(entry.Properties["ServerComment"].Value) == siteName)
+                foreach (DirectoryEntry entry in root.Children)
                 {
-                    return new IISSiteInfo { DirectoryEntry = entry };
+                    if (entry.SchemaClassName == "IIsWebServer" && Convert.ToString(entry.Properties["ServerComment"].Value) == siteName)
+                    {
+                        return new IISSiteInfo { DirectoryEntry = entry };
+                    }
+                    entry.Dispose();
                 }
             }
             return null;
