@@ -1980,11 +1980,11 @@ namespace EvmeTor.SwitchXSK
                 else
                 {
                     DirectoryEntry rootEntry = new DirectoryEntry("IIS://localhost/W3SVC");
-                    foreach (DirectoryEntry rootEntry1 in rootEntry.Children)
+                    foreach (DirectoryEntry siteEntry in rootEntry.Children)
                     {
-                        if (rootEntry1.SchemaClassName == "IIsWebServer")
+                        if (siteEntry.SchemaClassName == "IIsWebServer")
                         {
-                            DirectoryEntries entries = rootEntry1.Children;
+                            DirectoryEntries entries = siteEntry.Children;
                             if (entries == null) return appPoolId;
                             DirectoryEntry root = entries.Find("ROOT");
                             if (root != null)
@@ -2011,12 +2011,12 @@ namespace EvmeTor.SwitchXSK
         public void  GetIISSite() {
             
             DirectoryEntry rootEntry = new DirectoryEntry("IIS://localhost/w3svc");
-            int newDescInx = 1;
+            int newSiteID = 1;
             foreach (DirectoryEntry sitEntry in rootEntry.Children)
             {
                 System.DirectoryServices.PropertyCollection pc = sitEntry.Properties;// Identify the website.
                 IDictionaryEnumerator ide = pc.GetEnumerator();
-                String id = "";
+                String siteInfo = "";
                 if (sitEntry.SchemaClassName.Equals("IIsWebServer",
                     StringComparison.OrdinalIgnoreCase))
                 {
@@ -2029,14 +2029,14 @@ namespace EvmeTor.SwitchXSK
                     string maxBand = pc["MaxBandwidth"][0].ToString();            //最大绑定数
                     string status = pc["ServerState"][0].ToString();             //运行状态
 
-                    id += "站点描述：" + pc["ServerComment"][0].ToString() + "<br>" + "IP地址：" + serverBindInfos[0].ToString() + "<br>" +
+                    siteInfo += "站点描述：" + pc["ServerComment"][0].ToString() + "<br>" + "IP地址：" + serverBindInfos[0].ToString() + "<br>" +
                         "TCP端口：" + serverBindInfos[1].ToString() + "<br>" + "主机头：" + serverBindInfos[2].ToString() + "<br>";
-                    id += "启用默认文档：" + defaultDoc + "<br>";
-                    id += "默认文档：" + docs + "<br>";
-                    id += "最大连接：" + maxConn + "<br>";
-                    id += "连接超时：" + connTimeOut + "<br>";
-                    id += "最大绑定数：" + maxBand + "<br>";
-                    id += "运行状态：" + status + "<br><br>";
+                    siteInfo += "启用默认文档：" + defaultDoc + "<br>";
+                    siteInfo += "默认文档：" + docs + "<br>";
+                    siteInfo += "最大连接：" + maxConn + "<br>";
+                    siteInfo += "连接超时：" + connTimeOut + "<br>";
+                    siteInfo += "最大绑定数：" + maxBand + "<br>";
+                    siteInfo += "运行状态：" + status + "<br><br>";
 
                     Console.WriteLine("Name: {0}", sitEntry.Name);
                     Console.WriteLine("Path: {0}", this.GetWebsitePhysicalPath(sitEntry));
@@ -2057,9 +2057,9 @@ namespace EvmeTor.SwitchXSK
                             Console.WriteLine();
                         }
                     }
-                    int desc = Convert.ToInt32(sitEntry.Name);
-                    if (desc >= newDescInx) {
-                        newDescInx = desc + 1;
+                    int siteID = Convert.ToInt32(sitEntry.Name);
+                    if (siteID >= newSiteID) {
+                        newSiteID = siteID + 1;
                     }
                 }
             }

@@ -488,7 +488,7 @@ namespace EvmeTor.SwitchXSK
         /// <summary>
         /// is the website exist;
         /// </summary>
-        public static bool IsWebsiteExist(string sizeName)
+        public static bool IsWebsiteExist(string siteName)
         {
             try
             {
@@ -497,7 +497,7 @@ namespace EvmeTor.SwitchXSK
                     ServerManager serverMgr = new ServerManager();
                     foreach (var site in serverMgr.Sites)
                     {
-                        if (site.Name.ToLower().Equals(sizeName.Trim().ToLower()))
+                        if (site.Name.ToLower().Equals(siteName.Trim().ToLower()))
                         {
                             return true;
                         }
@@ -510,7 +510,7 @@ namespace EvmeTor.SwitchXSK
                     {
                         if (entry.SchemaClassName == "IIsWebServer")
                         {
-                            if (entry.Properties["ServerComment"][0].ToString() == sizeName)
+                            if (entry.Properties["ServerComment"][0].ToString() == siteName)
                             {
 
                                 return true;
@@ -529,7 +529,7 @@ namespace EvmeTor.SwitchXSK
         /// <summary>
         /// is the website exist;
         /// </summary>
-        public static bool IsWebsiteExist(string sizeName, out int port)
+        public static bool IsWebsiteExist(string siteName, out int port)
         {
             try
             {
@@ -541,7 +541,7 @@ namespace EvmeTor.SwitchXSK
                     ServerManager serverMgr = new ServerManager();
                     foreach (var site in serverMgr.Sites)
                     {
-                        if (site.Name.ToLower().Equals(sizeName.Trim().ToLower()))
+                        if (site.Name.ToLower().Equals(siteName.Trim().ToLower()))
                         {
                             websiteExist =true;
                         }
@@ -554,7 +554,7 @@ namespace EvmeTor.SwitchXSK
                     {
                         if (entry.SchemaClassName == "IIsWebServer")
                         {
-                            if (entry.Properties["ServerComment"][0].ToString() == sizeName)
+                            if (entry.Properties["ServerComment"][0].ToString() == siteName)
                             {
                                 websiteExist = true;
                                 port = Convert.ToInt32(entry.Properties["ServerBindings"][0].ToString().Split(':')[1]);
