@@ -1916,7 +1916,7 @@ namespace EvmeTor.SwitchXSK
             catch(Exception ex)
             {
                 ReportLogger($"停止IIS服务失败...", true);
-                ReportLogger(ex.Message.ToString(), true);
+                ReportLogger(ex.Message, true);
                 ReportLogger($"已中止升级...", true);
             }            
 
@@ -1932,7 +1932,7 @@ namespace EvmeTor.SwitchXSK
             }catch(Exception ex)
             {
                 ReportLogger($"启动IIS服务失败...", true);
-                ReportLogger(ex.Message.ToString(), true);
+                ReportLogger(ex.Message, true);
             }
         }
 
@@ -2015,7 +2015,6 @@ namespace EvmeTor.SwitchXSK
             foreach (DirectoryEntry sitEntry in rootEntry.Children)
             {
                 System.DirectoryServices.PropertyCollection pc = sitEntry.Properties;// Identify the website.
-                IDictionaryEnumerator ide = pc.GetEnumerator();
                 String siteInfo = "";
                 if (sitEntry.SchemaClassName.Equals("IIsWebServer",
                     StringComparison.OrdinalIgnoreCase))
@@ -2029,8 +2028,8 @@ namespace EvmeTor.SwitchXSK
                     string maxBand = pc["MaxBandwidth"][0].ToString();            //最大绑定数
                     string status = pc["ServerState"][0].ToString();             //运行状态
 
-                    siteInfo += "站点描述：" + pc["ServerComment"][0].ToString() + "<br>" + "IP地址：" + serverBindInfos[0].ToString() + "<br>" +
-                        "TCP端口：" + serverBindInfos[1].ToString() + "<br>" + "主机头：" + serverBindInfos[2].ToString() + "<br>";
+                    siteInfo += "站点描述：" + pc["ServerComment"][0].ToString() + "<br>" + "IP地址：" + serverBindInfos[0] + "<br>" +
+                        "TCP端口：" + serverBindInfos[1] + "<br>" + "主机头：" + serverBindInfos[2] + "<br>";
                     siteInfo += "启用默认文档：" + defaultDoc + "<br>";
                     siteInfo += "默认文档：" + docs + "<br>";
                     siteInfo += "最大连接：" + maxConn + "<br>";
@@ -2138,10 +2137,8 @@ namespace EvmeTor.SwitchXSK
                 bgwInstall.ReportProgress(26, $"进度: 逻辑名2" + logicalNames[1] + "...");
                 ReportLogger($"逻辑名1" + logicalNames[0] + "...", true);
                 ReportLogger($"逻辑名2" + logicalNames[1] + "...", true);
-                string log1 = newDB;
-                string log2 = newDBLog;
                 string restoreSql = "RESTORE DATABASE " + QuoteName(HSKInstallModel.DBName) + " FROM DISK = '" + QuoteSql(oldFilePath) + "'  WITH replace, "
-                + "MOVE '" + QuoteSql(logicalNames[0]) + "' TO '" + QuoteSql(log1) + "', MOVE '" + QuoteSql(logicalNames[1]) + "' TO '" + QuoteSql(log2) + "' ";
+                + "MOVE '" + QuoteSql(logicalNames[0]) + "' TO '" + QuoteSql(newDB) + "', MOVE '" + QuoteSql(logicalNames[1]) + "' TO '" + QuoteSql(newDBLog) + "' ";
                 SILogger.WriteLog(restoreSql);
                 bgwInstall.ReportProgress(28, $"进度: 正在装入数据库...");
                 ReportLogger("正在装入数据库", true);

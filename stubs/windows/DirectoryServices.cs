@@ -14,10 +14,6 @@ namespace System.DirectoryServices
         internal readonly Dictionary<string, object> Pending = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         string newClass; // set while the entry is not yet stored
 
-        public DirectoryEntry()
-        {
-        }
-
         public DirectoryEntry(string path)
         {
             Path = path;
@@ -202,18 +198,6 @@ namespace System.DirectoryServices
         }
 
         public PropertyValueCollection this[string propertyName] => new PropertyValueCollection(entry, propertyName);
-
-        public IDictionaryEnumerator GetEnumerator()
-        {
-            var names = entry.Pending.Keys.ToList();
-            if (entry.Exists)
-            {
-                names.AddRange(entry.Element(Store.Load()).Attributes().Select(a => a.Name.LocalName).Where(n => n != "Name"));
-            }
-            var all = new Hashtable(StringComparer.OrdinalIgnoreCase);
-            names.ForEach(n => all[n] = this[n]);
-            return all.GetEnumerator();
-        }
     }
 
     public class PropertyValueCollection

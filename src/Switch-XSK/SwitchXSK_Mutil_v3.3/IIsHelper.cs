@@ -87,15 +87,13 @@ namespace EvmeTor.SwitchXSK
             try
             {
                 SIIisHelper.StopIIS();
-                bool IsWebsteExist = IsWebsiteExist(WebSiteName);
-                if (!IsWebsteExist) return "error:该站点不存在.";
+                if (!IsWebsiteExist(WebSiteName)) return "error:该站点不存在.";
                 int WebSiteID = GetWebSiteID("localhost", WebSiteName);
                 DirectoryEntry DEntry = new DirectoryEntry("IIS://localhost/W3SVC");
                 try
                 {
-                    DirectoryEntry Entry = new DirectoryEntry();
                     DEntry.RefreshCache();
-                    Entry = DEntry.Children.Find(WebSiteID.ToString(), "IIsWebServer");
+                    DirectoryEntry Entry = DEntry.Children.Find(WebSiteID.ToString(), "IIsWebServer");
                     DEntry.Children.Remove(Entry);
                     DEntry.CommitChanges();
                     DEntry.Close();
